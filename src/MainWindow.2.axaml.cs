@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -101,7 +102,7 @@ public partial class MainWindow : Window
         subtitle.Classes.Add("elvatia-subtitle");
         subtitlePanel.Children.Add(subtitle);
         var versionText = new TextBlock { Opacity = 0.7 };
-        versionText.Bind(TextBlock.TextProperty, new Binding("VersionText"));
+        versionText.Bind(TextBlock.TextProperty, new Binding("AppVersion"));
         versionText.Classes.Add("elvatia-subtitle");
         subtitlePanel.Children.Add(versionText);
         titlePanel.Children.Add(subtitlePanel);
@@ -127,7 +128,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.Bold,
             FontSize = 12
         };
-        environmentText.Bind(TextBlock.TextProperty, new Binding("EnvironmentText"));
+        environmentText.Bind(TextBlock.TextProperty, new Binding("CurrentEnvironment"));
         environmentIndicator.Child = environmentText;
         headerGrid.Children.Add(environmentIndicator);
 
@@ -157,7 +158,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 4)
         });
 
-        var comboBox = new ComboBox { MinWidth = 120 };
+        var comboBox = new ComboBox { MinWidth = 120, ItemTemplate = PackageNameTemplate };
         comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
         comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath));
         BindResource(comboBox, TemplatedControl.BackgroundProperty, "ElvatiaWhiteBrush");
@@ -208,7 +209,7 @@ public partial class MainWindow : Window
             Foreground = Brushes.White
         });
         var message = new TextBlock { FontSize = 12, Foreground = Brushes.White, Opacity = 0.9 };
-        message.Bind(TextBlock.TextProperty, new Binding("DotNetStatusMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("DotNetStatus"));
         messagePanel.Children.Add(message);
         warningGrid.Children.Add(messagePanel);
 
@@ -245,9 +246,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The two primary buttons depend on separate flags: the manager button shows on
-    /// ShowPackageManagerInstall, the package button on IsPackageManagerReady. Both, one or neither
-    /// can be visible at once.
+    /// The two primary buttons follow a pair of opposite flags: the manager button shows on
+    /// PackagesDisabled, the package button on PackagesEnabled, so exactly one of them is visible.
     /// </summary>
     private static Border CreateActionCard()
     {
@@ -262,14 +262,14 @@ public partial class MainWindow : Window
         installManagerButton.Classes.Add("elvatia-primary");
         installManagerButton.Bind(Button.CommandProperty, new Binding("InstallPackageManagerCommand"));
         installManagerButton.Bind(InputElement.IsEnabledProperty, new Binding("CanInstallPackageManager"));
-        installManagerButton.Bind(Visual.IsVisibleProperty, new Binding("ShowPackageManagerInstall"));
+        installManagerButton.Bind(Visual.IsVisibleProperty, new Binding("PackagesDisabled"));
         actions.Children.Add(installManagerButton);
 
         var installPackageButton = new Button { Content = "INSTALL SELECTED PACKAGE" };
         installPackageButton.Classes.Add("elvatia-primary");
-        installPackageButton.Bind(Button.CommandProperty, new Binding("InstallSelectedPackageCommand"));
-        installPackageButton.Bind(InputElement.IsEnabledProperty, new Binding("CanInstallSelectedPackage"));
-        installPackageButton.Bind(Visual.IsVisibleProperty, new Binding("IsPackageManagerReady"));
+        installPackageButton.Bind(Button.CommandProperty, new Binding("InstallCommand"));
+        installPackageButton.Bind(InputElement.IsEnabledProperty, new Binding("CanInstallApp"));
+        installPackageButton.Bind(Visual.IsVisibleProperty, new Binding("PackagesEnabled"));
         actions.Children.Add(installPackageButton);
 
         return card;
@@ -280,13 +280,13 @@ public partial class MainWindow : Window
         var card = new Border();
         Grid.SetRow(card, 3);
         card.Classes.Add("elvatia-card");
-        // The card, its expanded state and the refresh button all follow IsPackageManagerReady.
-        // The panel therefore opens by itself once the manager becomes ready and closes when it
-        // stops being ready.
-        card.Bind(Visual.IsVisibleProperty, new Binding("IsPackageManagerReady"));
+        // The card, its expanded state and the refresh button all follow PackagesEnabled.
+        // The panel therefore opens by itself once .NET Framework and the package manager are both
+        // ready and closes when either stops being ready.
+        card.Bind(Visual.IsVisibleProperty, new Binding("PackagesEnabled"));
 
         var packagesExpander = new Expander { Name = "PackagesExpander" };
-        packagesExpander.Bind(Expander.IsExpandedProperty, new Binding("IsPackageManagerReady"));
+        packagesExpander.Bind(Expander.IsExpandedProperty, new Binding("PackagesEnabled"));
         nameScope.Register("PackagesExpander", packagesExpander);
         // Handlers are attached with AddHandler because Expanded and Collapsed are routed events.
         // They are instance methods, which is why this factory is not static.
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         refreshButton.Bind(Button.CommandProperty, new Binding("RefreshPackagesCommand"));
         BindResource(refreshButton, TemplatedControl.BackgroundProperty, "ElvatiaSlate300Brush");
         BindResource(refreshButton, TemplatedControl.ForegroundProperty, "ElvatiaSlate800Brush");
-        refreshButton.Bind(InputElement.IsEnabledProperty, new Binding("IsPackageManagerReady"));
+        refreshButton.Bind(InputElement.IsEnabledProperty, new Binding("PackagesEnabled"));
         headerGrid.Children.Add(refreshButton);
         packagesExpander.Header = headerGrid;
 
@@ -336,17 +336,17 @@ public partial class MainWindow : Window
         tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTabIndex"));
         AddTabStyles(tabs);
 
-        // All three filter boxes bind to the same PackageFilter property, so text typed on one tab
+        // All three filter boxes bind to the same FilterText property, so text typed on one tab
         // also appears in the others. The three lists likewise share one SelectedPackage.
         tabs.Items.Add(CreatePackageTab(
             "Elvatia",
             CreateFilterBox("Filter packages...", new Thickness(0, 0, 0, 8)),
-            CreatePackageListArea("BradaRens", "Package Installation Not Available", "Searching packages...")));
+            CreatePackageListArea("FilteredBradaRens", "Package Installation Not Available", "Searching packages...")));
 
         tabs.Items.Add(CreatePackageTab(
             "Other Software",
             CreateFilterBox("Filter other software...", new Thickness(0, 0, 0, 8)),
-            CreatePackageListArea("OtherPackages", "Package Installation Not Available", "Searching packages...")));
+            CreatePackageListArea("FilteredOtherPackages", "Package Installation Not Available", "Searching packages...")));
 
         var installedFilterRow = new Grid
         {
@@ -365,16 +365,16 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(4)
         };
         Grid.SetColumn(refreshInstalledButton, 1);
-        refreshInstalledButton.Bind(Button.CommandProperty, new Binding("RefreshInstalledPackagesCommand"));
+        refreshInstalledButton.Bind(Button.CommandProperty, new Binding("RefreshInstalledCommand"));
         BindResource(refreshInstalledButton, TemplatedControl.BackgroundProperty, "ElvatiaCardBorderBrush");
         BindResource(refreshInstalledButton, TemplatedControl.ForegroundProperty, "ElvatiaSlate800Brush");
-        refreshInstalledButton.Bind(InputElement.IsEnabledProperty, new Binding("IsPackageManagerReady"));
+        refreshInstalledButton.Bind(InputElement.IsEnabledProperty, new Binding("PackagesEnabled"));
         installedFilterRow.Children.Add(refreshInstalledButton);
 
         tabs.Items.Add(CreatePackageTab(
             "Installed Packages",
             installedFilterRow,
-            CreatePackageListArea("InstalledPackages", "Package Information Not Available", "Loading packages...")));
+            CreatePackageListArea("FilteredInstalledPackages", "Package Information Not Available", "Loading packages...")));
 
         contentGrid.Children.Add(tabs);
 
@@ -494,16 +494,16 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(4),
             Margin = margin
         };
-        filterBox.Bind(TextBox.TextProperty, new Binding("PackageFilter"));
+        filterBox.Bind(TextBox.TextProperty, new Binding("FilterText"));
         BindResource(filterBox, TemplatedControl.BackgroundProperty, "ElvatiaWhiteBrush");
         BindResource(filterBox, TemplatedControl.BorderBrushProperty, "ElvatiaCardBorderBrush");
-        filterBox.Bind(InputElement.IsEnabledProperty, new Binding("IsPackageManagerReady"));
+        filterBox.Bind(InputElement.IsEnabledProperty, new Binding("PackagesEnabled"));
         return filterBox;
     }
 
     /// <summary>
     /// Three layers share one grid cell, and later children draw on top. The "unavailable" notice
-    /// and the list are mutually exclusive: the "!" negates IsPackageManagerReady. The busy overlay
+    /// and the list are mutually exclusive: the "!" negates PackagesEnabled. The busy overlay
     /// comes last so it covers whichever of the two is showing.
     /// </summary>
     private static Border CreatePackageListArea(string itemsPath, string unavailableTitle, string busyText)
@@ -519,7 +519,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(20)
         };
         // The "!" prefix inverts the boolean, so the notice shows exactly when the list is hidden.
-        unavailablePanel.Bind(Visual.IsVisibleProperty, new Binding("!IsPackageManagerReady"));
+        unavailablePanel.Bind(Visual.IsVisibleProperty, new Binding("!PackagesEnabled"));
         BindResource(unavailablePanel, Border.BackgroundProperty, "ElvatiaSlate50Brush");
 
         var unavailableContent = new StackPanel
@@ -555,11 +555,15 @@ public partial class MainWindow : Window
         unavailablePanel.Child = unavailableContent;
         areaGrid.Children.Add(unavailablePanel);
 
-        var packageList = new ListBox { BorderThickness = new Thickness(0) };
+        var packageList = new ListBox
+        {
+            BorderThickness = new Thickness(0),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_3(null!))
+        };
         packageList.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
         packageList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPackage"));
         BindResource(packageList, TemplatedControl.BackgroundProperty, "ElvatiaWhiteBrush");
-        packageList.Bind(Visual.IsVisibleProperty, new Binding("IsPackageManagerReady"));
+        packageList.Bind(Visual.IsVisibleProperty, new Binding("PackagesEnabled"));
         areaGrid.Children.Add(packageList);
 
         var busyOverlay = new Border
@@ -597,8 +601,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The log opens by itself while ShowPackageManagerInstall is true, that is, while the package
-    /// manager still has to be installed.
+    /// The log opens by itself while PackagesDisabled is true, that is, while .NET Framework or
+    /// the package manager still has to be installed.
     /// </summary>
     private Border CreateLogCard(NameScope nameScope)
     {
@@ -612,7 +616,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Stretch,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        logExpander.Bind(Expander.IsExpandedProperty, new Binding("ShowPackageManagerInstall"));
+        logExpander.Bind(Expander.IsExpandedProperty, new Binding("PackagesDisabled"));
         nameScope.Register("LogExpander", logExpander);
         logExpander.AddHandler(Expander.ExpandedEvent, LogExpander_Expanded);
         logExpander.AddHandler(Expander.CollapsedEvent, LogExpander_Collapsed);
@@ -717,8 +721,8 @@ public partial class MainWindow : Window
         var statusGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         statusBar.Child = statusGrid;
 
-        // The range is 0 to 100, so ProgressValue is read as a percentage. For example, 3 of 4
-        // steps done would be 75. While IsProgressIndeterminate is true, the value is ignored.
+        // The range is 0 to 100, so Progress is read as a percentage. For example, 3 of 4
+        // steps done would be 75. While IsIndeterminate is true, the value is ignored.
         var progressBar = new ProgressBar
         {
             Width = 220,
@@ -728,8 +732,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(progressBar, 0);
-        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressIndeterminate"));
-        progressBar.Bind(RangeBase.ValueProperty, new Binding("ProgressValue"));
+        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("Progress"));
         BindResource(progressBar, TemplatedControl.ForegroundProperty, "ElvatiaOrangeBrush");
         statusGrid.Children.Add(progressBar);
 
@@ -740,7 +744,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.Medium
         };
         Grid.SetColumn(statusText, 1);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
         statusText.Classes.Add("elvatia-body");
         statusGrid.Children.Add(statusText);
 

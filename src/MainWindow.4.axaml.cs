@@ -13,7 +13,7 @@ public partial class MainWindow {
   private partial class XamlClosure_1 {
     /// <summary>
     /// Builds one package-list entry, with the name and description on the left and the tags over
-    /// the revision and status on the right.
+    /// the revision and published time on the right.
     /// </summary>
     public static object Build_3(IServiceProvider serviceProvider) {
       var border = new Border {
@@ -46,7 +46,7 @@ public partial class MainWindow {
         FontSize = 14.0,
         Margin = new Thickness(0.0, 0.0, 0.0, 2.0)
       };
-      nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+      nameText.Bind(TextBlock.TextProperty, new Binding("Display"));
       nameText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ElvatiaSlate800Brush"));
       titlePanel.Children.Add(nameText);
 
@@ -98,10 +98,10 @@ public partial class MainWindow {
         FontWeight = FontWeight.Medium,
         Margin = new Thickness(0.0, 0.0, 12.0, 0.0)
       };
-      revisionText.Bind(TextBlock.TextProperty, new Binding("Revision") { StringFormat = "Rev: {0}" });
+      revisionText.Bind(TextBlock.TextProperty, new Binding("RevisionDisplay") { StringFormat = "Rev: {0}" });
       revisionText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ElvatiaSlate800Brush"));
       // The "Rev: " line is hidden unless HasRevision is true, so an item with no revision shows
-      // only the status text and no bare "Rev: " label.
+      // only the published time and no bare "Rev: " label.
       revisionText.Bind(Visual.IsVisibleProperty, new Binding("HasRevision"));
       infoPanel.Children.Add(revisionText);
 
@@ -109,7 +109,7 @@ public partial class MainWindow {
         FontSize = 11.0,
         Margin = new Thickness(0.0, 0.0, 0.0, 0.0)
       };
-      statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+      statusText.Bind(TextBlock.TextProperty, new Binding("PublishedDisplay"));
       statusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ElvatiaSlate500Brush"));
       infoPanel.Children.Add(statusText);
 

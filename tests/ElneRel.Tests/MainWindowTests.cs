@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using ElneRel.Services;
 using ElneRel.ViewModels;
@@ -8,16 +11,50 @@ namespace ElneRel.Tests;
 
 public class MainWindowTests
 {
+    private static MainWindow OpenWindow(out MainWindowViewModel vm)
+    {
+        var env = EnvironmentProfiles.Current;
+        vm = new MainWindowViewModel(env.InstallerUrl, true, env.Insecure);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static IEnumerable<string?> Texts(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text);
+
     [AvaloniaFact]
     public void WindowOpensWithTheViewModelThatAppGivesIt()
     {
-        var env = EnvironmentProfiles.Current;
-        var window = new MainWindow { DataContext = new MainWindowViewModel(env.InstallerUrl, true, env.Insecure) };
-        window.Show();
+        var window = OpenWindow(out _);
 
         Assert.NotNull(window.Icon);
         Assert.NotNull(window.FindControl<Grid>("MainGrid"));
-        var banner = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == ".NET Runtime Required");
-        Assert.True(banner.IsEffectivelyVisible);
+        Assert.Contains(".NET Runtime Required", Texts(window));
+    }
+
+    [AvaloniaFact]
+    public void WindowBindsToTheViewModelsMembers()
+    {
+        var window = OpenWindow(out var vm);
+
+        vm.Status = "Status from the view model";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Status from the view model", Texts(window));
+        Assert.Contains("Demo", Texts(window));
+        Assert.Contains(vm.DotNetStatus, Texts(window));
+        Assert.True(window.FindControl<Expander>("LogExpander")!.IsExpanded);
+        Assert.False(window.FindControl<Expander>("PackagesExpander")!.IsEffectivelyVisible);
+
+        vm.BradaRens.Add(new PackageDisplayInfo { Id = "elvatia-release-meta", Version = "2.0.0", ReleaseNotes = """{"revision":"r42"}""" });
+        vm.BradaRens.Add(new PackageDisplayInfo { Id = "elvatia-release-meta", Version = "1.0.0" });
+        vm.FilterText = "2.0";
+        var list = window.GetLogicalDescendants().OfType<ListBox>().First();
+        var entry = Assert.Single(list.Items);
+        var shown = list.ItemTemplate!.Build(entry)!;
+        shown.DataContext = entry;
+        Assert.Contains("elvatia-release-meta 2.0.0", Texts(shown));
+        Assert.Contains("Rev: r42", Texts(shown));
     }
 }
