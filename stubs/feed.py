@@ -32,12 +32,13 @@ def version_key(version):
 
 
 def read_package(path):
-    metadata = next(e for e in ElementTree.parse(path).getroot() if e.tag.split("}")[-1] == "metadata")
+    with open(path, "rb") as nuspec:
+        data = nuspec.read()
+    metadata = next(e for e in ElementTree.fromstring(data) if e.tag.split("}")[-1] == "metadata")
     package = {e.tag.split("}")[-1]: (e.text or "").strip() for e in metadata if e.tag.split("}")[-1] in FIELDS}
     published = datetime.fromtimestamp(os.path.getmtime(path), timezone.utc)
     package["published"] = published.isoformat().replace("+00:00", "Z")
-    with open(path, "rb") as nuspec:
-        package["nuspec"] = nuspec.read()
+    package["nuspec"] = data
     return package
 
 
