@@ -242,7 +242,8 @@ namespace ElneRel.Services
                 {
                     FileName = installerPath,
                     Arguments = "/norestart", // Avoid automatic restart
-                    UseShellExecute = false,
+                    // The "runas" verb asks for elevation, and verbs are used only through the shell
+                    UseShellExecute = true,
                     Verb = "runas",
                     CreateNoWindow = false
                 };
