@@ -12,8 +12,14 @@ namespace ElneRel.ViewModels
         // ✅ NuGet tags property
         public string[]? Tags { get; init; }
 
-        // JSON string with revision + Modified timestamp
-        public string? ReleaseNotes { get; init; }
+        // JSON string with revision + Modified timestamp. It is parsed when set, so reading the
+        // display properties never changes the record, and a copy with new notes parses those.
+        public string? ReleaseNotes
+        {
+            get => _releaseNotes;
+            init { _releaseNotes = value; _parsedReleaseNotes = null; _ = ParsedReleaseNotes; }
+        }
+        private readonly string? _releaseNotes;
         public DateTimeOffset? Published { get; init; }
 
         // Cached parsed JSON

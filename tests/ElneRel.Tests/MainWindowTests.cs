@@ -57,4 +57,15 @@ public class MainWindowTests
         Assert.Contains("elvatia-release-meta 2.0.0", Texts(shown));
         Assert.Contains("Rev: r42", Texts(shown));
     }
+
+    [Fact]
+    public void RevisionComesFromTheNotesTheEntryHolds()
+    {
+        PackageDisplayInfo Entry(string notes) => new() { Id = "elvatia-release-meta", Version = "2.0.0", ReleaseNotes = notes };
+        var read = Entry("""{"revision":"r20"}""");
+
+        Assert.Equal("r20", read.RevisionDisplay);
+        Assert.Equal(Entry("""{"revision":"r20"}"""), read);
+        Assert.Equal("r21", (read with { ReleaseNotes = """{"revision":"r21"}""" }).RevisionDisplay);
+    }
 }
