@@ -120,7 +120,7 @@ namespace ElneRel.ViewModels
                     if (value == 2)
                     {
                         // Index 2 is the Installed tab. Its list is reloaded on every switch to it
-                        // and is not cached.
+                        // while nothing is busy, and is not cached.
                         _ = RefreshInstalledPackagesAsync();
                     }
                 }
@@ -599,6 +599,9 @@ namespace ElneRel.ViewModels
 
         private async Task RefreshInstalledPackagesAsync()
         {
+            // This is skipped while another operation holds the busy flag, which that operation
+            // clears itself.
+            if (_busy) return;
             try
             {
                 if (!_hasChoco)
@@ -648,6 +651,7 @@ namespace ElneRel.ViewModels
 
         private async Task RefreshPackagesAsync()
         {
+            if (_busy) return;
             try
             {
                 if (!_hasChoco)
@@ -664,7 +668,8 @@ namespace ElneRel.ViewModels
                 // the feed.
                 await _choco.ClearCacheAsync(_cts.Token);
                 await SearchAsync();
-                Status = "Packages refreshed successfully";
+                // SearchAsync reports its own failure in the status, which is kept.
+                if (Status != "Search error") Status = "Packages refreshed successfully";
             }
             catch (Exception ex)
             {
@@ -863,7 +868,7 @@ namespace ElneRel.ViewModels
                         {
                             // A failure to show the dialog is only logged and does not change the
                             // install result.
-                            AppendLog($"Note: Could not show restart dialog: {dialogEx.Message}");
+                            Avalonia.Threading.Dispatcher.UIThread.Post(() => AppendLog($"Note: Could not show restart dialog: {dialogEx.Message}"));
                         }
                     });
                 }

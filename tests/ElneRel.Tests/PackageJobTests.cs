@@ -50,6 +50,9 @@ public class PackageJobTests(StandIns standIns)
         var vm = await StartedViewModel();
 
         vm.SelectedBranch = BranchConfiguration.Development;
+        // The Installed tab waits while the search holds the busy flag.
+        vm.SelectedTabIndex = 2;
+        Assert.Equal("Searching packages...", vm.Status);
         await Until(() => !vm.IsSearching);
 
         Assert.Equal(new[] { "elvatia-dev-meta 2.1.0-dev.3" }, vm.BradaRens.Select(p => p.Display));
