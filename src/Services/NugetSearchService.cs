@@ -74,11 +74,11 @@ public class NugetSearchService
             return Array.Empty<PackageInfo>();
         }
 
-        // All sources are queried at the same time. If any single source throws, Task.WhenAll
-        // rethrows that exception and every other result is lost, because SearchRepoAsync only
-        // catches errors from the per-package metadata calls.
+        // All sources are queried at the same time. A source that throws is left out, and the
+        // error is rethrown only when no source answered.
         var tasks = sources.Select(s => SearchRepoAsync(Repository.Factory.GetCoreV3(s.Source), query, requiredTags, ct)).ToList();
-        var results = (await Task.WhenAll(tasks)).SelectMany(x => x).ToList();
+        try { await Task.WhenAll(tasks); } catch when (tasks.Any(t => t.IsCompletedSuccessfully)) { }
+        var results = tasks.Where(t => t.IsCompletedSuccessfully).SelectMany(t => t.Result).ToList();
         // The grouping is on the exact (Id, Version) pair and is case-sensitive, so the same
         // version found on two sources appears once, and the copy from the earlier source in the
         // list is kept. Every version stays in the output; despite the variable name, this does
@@ -130,11 +130,12 @@ public class NugetSearchService
                 // Found a matching package, now get all its versions
                 try
                 {
+                    using var cacheContext = new SourceCacheContext();
                     var allVersions = await packageMetadataResource.GetMetadataAsync(
                         m.Identity.Id,
                         includePrerelease: true,
                         includeUnlisted: false,
-                        new SourceCacheContext(),
+                        cacheContext,
                         NullLogger.Instance,
                         ct);
 
@@ -181,9 +182,10 @@ public class NugetSearchService
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception) when (!ct.IsCancellationRequested)
                 {
-                    // If we can't get detailed version info, fall back to just the latest version from search results
+                    // If we can't get detailed version info, fall back to just the latest version from search results.
+                    // A cancelled search is not caught here and ends the search.
                     var identity = m.Identity;
                     // A search hit that has no version is dropped and not reported.
                     if (identity?.Version != null)
@@ -333,9 +335,10 @@ public class NugetSearchService
             return Array.Empty<PackageInfo>();
         }
 
-        // The same rule applies here: one failing feed makes the whole call fail.
+        // The same rule applies here: the call fails only when every feed fails.
         var tasks = sources.Select(s => SearchAllInRepoAsync(Repository.Factory.GetCoreV3(s.Source), excludeTags, ct)).ToList();
-        var results = (await Task.WhenAll(tasks)).SelectMany(x => x).ToList();
+        try { await Task.WhenAll(tasks); } catch when (tasks.Any(t => t.IsCompletedSuccessfully)) { }
+        var results = tasks.Where(t => t.IsCompletedSuccessfully).SelectMany(t => t.Result).ToList();
         var latestByPackage = results
             .GroupBy(p => p.Id, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(p => NuGetVersion.Parse(p.Version)).First())

@@ -76,19 +76,24 @@ public class PackageJobTests(StandIns standIns)
     }
 
     [AvaloniaFact]
-    public async Task SearchAgainstAClosedPortEndsInSearchError()
+    public async Task ClosedPortEndsInSearchErrorOnlyWhenNoOtherFeedAnswers()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var closed = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/v3/index.json";
         listener.Stop();
-        Environment.SetEnvironmentVariable("ChocolateyInstall", standIns.Seed("closed", $"http://127.0.0.1:{port}/v3/index.json"));
+        Environment.SetEnvironmentVariable("ChocolateyInstall", standIns.Seed("closed", closed));
         try
         {
             var vm = await StartedViewModel();
 
             Assert.Equal("Search error", vm.Status);
             Assert.Contains("Unable to load the service index", vm.LogText);
+
+            Environment.SetEnvironmentVariable("ChocolateyInstall", standIns.Seed("closed-and-open", closed, standIns.FeedUrl));
+            vm = await StartedViewModel();
+
+            Assert.Equal("Found 2 Bradaren(s), 2 other software", vm.Status);
         }
         finally
         {

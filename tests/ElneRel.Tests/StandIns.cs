@@ -17,6 +17,8 @@ public sealed class StandIns : IDisposable
 
     public string Root { get; }
 
+    public string FeedUrl { get; }
+
     public StandIns()
     {
         var feed = Directory.CreateDirectory(Path.Combine(_work, "feed")).FullName;
@@ -30,22 +32,26 @@ public sealed class StandIns : IDisposable
         Nuspec(feed, "tool-b", "3.0.0", "", "");
 
         _feed = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Stub("feed.py"), feed, "0" }, RedirectStandardOutput = true })!;
-        Root = Seed("chocolatey", _feed.StandardOutput.ReadLine()!);
+        FeedUrl = _feed.StandardOutput.ReadLine()!;
+        Root = Seed("chocolatey", FeedUrl);
         Environment.SetEnvironmentVariable("ChocolateyInstall", Root);
         Environment.SetEnvironmentVariable("NUGET_HTTP_CACHE_PATH", Path.Combine(_work, "http-cache"));
     }
 
     /// <summary>
-    /// A Chocolatey folder with the stand-in choco.exe, whose one enabled source is sourceUrl.
+    /// A Chocolatey folder with the stand-in choco.exe, whose enabled sources are sourceUrls.
     /// </summary>
-    public string Seed(string name, string sourceUrl)
+    public string Seed(string name, params string[] sourceUrls)
     {
         var root = Path.Combine(_work, name);
         var choco = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "bin")).FullName, "choco.exe");
         File.Copy(Stub("chocolatey/bin/choco.exe"), choco);
-        var add = new ProcessStartInfo(choco) { ArgumentList = { "source", "add", "--name=elvatia", $"--source={sourceUrl}" } };
-        add.Environment["ChocolateyInstall"] = root;
-        Process.Start(add)!.WaitForExit();
+        for (var i = 0; i < sourceUrls.Length; i++)
+        {
+            var add = new ProcessStartInfo(choco) { ArgumentList = { "source", "add", $"--name=elvatia{i}", $"--source={sourceUrls[i]}" } };
+            add.Environment["ChocolateyInstall"] = root;
+            Process.Start(add)!.WaitForExit();
+        }
         return root;
     }
 
