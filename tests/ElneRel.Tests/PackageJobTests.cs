@@ -50,7 +50,7 @@ public class PackageJobTests(StandIns standIns)
         var vm = await StartedViewModel();
 
         vm.SelectedBranch = BranchConfiguration.Development;
-        // The Installed tab waits while the search holds the busy flag.
+        // Switching to the Installed tab during the search does not start its refresh.
         vm.SelectedTabIndex = 2;
         Assert.Equal("Searching packages...", vm.Status);
         await Until(() => !vm.IsSearching);
