@@ -20,7 +20,7 @@ namespace ElneRel
         private readonly ChocoService _chocoService = new();
         private MainWindowViewModel? _vm;
 
-        // The layout is built in code (MainWindow.2.axaml.cs), which registers both expanders by name.
+        // The layout is built in code (MainWindow.Layout.axaml.cs), which registers both expanders by name.
         private void InitializeComponent() => InitializeLayout();
         private Expander LogExpander => this.FindControl<Expander>("LogExpander")!;
         private Expander PackagesExpander => this.FindControl<Expander>("PackagesExpander")!;
