@@ -558,7 +558,7 @@ public partial class MainWindow : Window
         var packageList = new ListBox
         {
             BorderThickness = new Thickness(0),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_1.Build_3(null!))
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => PackageListItem.BuildPackageItem())
         };
         packageList.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
         packageList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPackage"));

@@ -1,4 +1,3 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -10,12 +9,12 @@ using Avalonia.Media;
 namespace ElneRel;
 
 public partial class MainWindow {
-  private partial class XamlClosure_1 {
+  private static class PackageListItem {
     /// <summary>
     /// Builds one package-list entry, with the name and description on the left and the tags over
     /// the revision and published time on the right.
     /// </summary>
-    public static object Build_3(IServiceProvider serviceProvider) {
+    public static Control BuildPackageItem() {
       var border = new Border {
         Padding = new Thickness(12.0, 4.0, 12.0, 2.0),
         Margin = new Thickness(2.0, 2.0, 2.0, 2.0)
@@ -80,8 +79,8 @@ public partial class MainWindow {
       tagsPanel.Children.Add(tagsLabel);
 
       var tagsList = new ItemsControl {
-        ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_4(serviceProvider)),
-        ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_5(serviceProvider))
+        ItemsPanel = new FuncTemplate<Panel?>(BuildTagsPanel),
+        ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTagChip())
       };
       tagsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
       tagsPanel.Children.Add(tagsList);
@@ -116,7 +115,7 @@ public partial class MainWindow {
       return border;
     }
 
-    public static object Build_4(IServiceProvider serviceProvider) {
+    public static Panel BuildTagsPanel() {
       var wrapPanel = new WrapPanel();
       // Template priority lets a local value or style set on the panel still override this
       // orientation.
@@ -124,7 +123,7 @@ public partial class MainWindow {
       return wrapPanel;
     }
 
-    public static object Build_5(IServiceProvider serviceProvider) {
+    public static Control BuildTagChip() {
       var border = new Border {
         CornerRadius = new CornerRadius(3.0, 3.0, 3.0, 3.0),
         Padding = new Thickness(6.0, 2.0, 6.0, 2.0),
