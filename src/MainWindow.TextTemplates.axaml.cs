@@ -1,34 +1,7 @@
-using System;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using System.Text.Json;
 using Avalonia.Controls;
-using Microsoft.Win32;
-using NuGet.Configuration;
-using NuGet.Common;
-using NuGet.Protocol.Core.Types;
-using NuGet.Protocol;
-using NuGet.Versioning;
-using NuGet.Packaging;
-using System.Security.Principal;
-using static ElneRel.MainWindow;
-using System.Collections.Concurrent;
-using Avalonia.Input;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia;
-using NuGet.Packaging.Core;
-using System.Net.NetworkInformation;
-using NuGet.Frameworks;
-using System.Diagnostics.CodeAnalysis;
-using Avalonia.Threading;
-using Avalonia.Styling;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-
-
+using Avalonia.Media;
 
 namespace ElneRel;
 
