@@ -81,15 +81,14 @@ public class NugetSearchService
         var results = tasks.Where(t => t.IsCompletedSuccessfully).SelectMany(t => t.Result).ToList();
         // The grouping is on the exact (Id, Version) pair and is case-sensitive, so the same
         // version found on two sources appears once, and the copy from the earlier source in the
-        // list is kept. Every version stays in the output; despite the variable name, this does
-        // not reduce each package to its latest version.
-        var latestByPackage = results
+        // list is kept. Every version stays in the output; this does not reduce each package to
+        // its latest version.
+        return results
             .GroupBy(p => (p.Id, p.Version))
             .Select(g => g.First())
             .OrderByDescending(p => NuGetVersion.Parse(p.Version))
             .ThenBy(p => p.Id)
             .ToList();
-        return latestByPackage;
     }
 
     /// <summary>
@@ -154,7 +153,6 @@ public class NugetSearchService
                             // that can still be null even though the record declares a non-null
                             // string.
                             var description = string.IsNullOrWhiteSpace(versionMetadata.Summary) ? versionMetadata.Description : versionMetadata.Summary;
-                            var published = versionMetadata.Published;
 
                             // Get release notes for this specific version
                             string? versionReleaseNotes = null;
@@ -177,7 +175,7 @@ public class NugetSearchService
                                 description,
                                 versionTags,
                                 versionReleaseNotes,
-                                published
+                                versionMetadata.Published
                             ));
                         }
                     }
@@ -191,7 +189,6 @@ public class NugetSearchService
                     if (identity?.Version != null)
                     {
                         var description = string.IsNullOrWhiteSpace(m.Summary) ? m.Description : m.Summary;
-                        var published = m.Published;
 
                         result.Add(new PackageInfo(
                             identity.Id,
@@ -199,7 +196,7 @@ public class NugetSearchService
                             description,
                             tags,
                             null,
-                            published
+                            m.Published
                         ));
                     }
                 }
@@ -259,8 +256,7 @@ public class NugetSearchService
                                     versionElement.GetString() == version &&
                                     catalogEntry.TryGetProperty("releaseNotes", out var rnElement))
                                 {
-                                    var result = rnElement.GetString();
-                                    return result;
+                                    return rnElement.GetString();
                                 }
                             }
                         }
@@ -281,8 +277,7 @@ public class NugetSearchService
                                         versionElement.GetString() == version &&
                                         catalogEntry.TryGetProperty("releaseNotes", out var rnElement))
                                     {
-                                        var result = rnElement.GetString();
-                                        return result;
+                                        return rnElement.GetString();
                                     }
                                 }
                             }
@@ -339,12 +334,11 @@ public class NugetSearchService
         var tasks = sources.Select(s => SearchAllInRepoAsync(Repository.Factory.GetCoreV3(s.Source), excludeTags, ct)).ToList();
         try { await Task.WhenAll(tasks); } catch when (tasks.Any(t => t.IsCompletedSuccessfully)) { }
         var results = tasks.Where(t => t.IsCompletedSuccessfully).SelectMany(t => t.Result).ToList();
-        var latestByPackage = results
+        return results
             .GroupBy(p => p.Id, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(p => NuGetVersion.Parse(p.Version)).First())
             .OrderBy(p => p.Id)
             .ToList();
-        return latestByPackage;
     }
 
     /// <summary>
@@ -380,7 +374,6 @@ public class NugetSearchService
                 if (identity?.Version != null)
                 {
                     var description = string.IsNullOrWhiteSpace(m.Summary) ? m.Description : m.Summary;
-                    var published = m.Published;
 
                     packages.Add(new PackageInfo(
                         identity.Id,
@@ -388,7 +381,7 @@ public class NugetSearchService
                         description,
                         tags,
                         null,
-                        published
+                        m.Published
                     ));
                 }
             }
