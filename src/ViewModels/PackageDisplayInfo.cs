@@ -9,7 +9,7 @@ namespace ElneRel.ViewModels
         public string? Description { get; init; }
         public string Display => Id + " " + Version;
 
-        // ✅ NuGet tags property
+        // NuGet tags
         public string[]? Tags { get; init; }
 
         // JSON string with revision + Modified timestamp. It is parsed when set, so reading the
